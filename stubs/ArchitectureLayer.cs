@@ -30,21 +30,11 @@ namespace ArchitectureLayer.Services
             get { return this.notifications; }
         }
 
-        /// <summary>
-        /// Notifies an error.
-        /// </summary>
-        /// <param name="level">error level</param>
-        /// <param name="text">error text</param>
         public void NotifyError(ErrorLevel level, string text)
         {
             this.notifications.Add(level + ": " + text);
         }
 
-        /// <summary>
-        /// Notifies an event.
-        /// </summary>
-        /// <param name="eventName">event name</param>
-        /// <param name="eventXml">event content</param>
         public void NotifyEvent(string eventName, string eventXml)
         {
             this.notifications.Add(eventName + ": " + eventXml);
@@ -68,22 +58,14 @@ namespace ArchitectureLayer.Architecture
     {
         private readonly Dictionary<string, object> elements = new Dictionary<string, object>();
 
-        /// <summary>
-        /// Registers an element at a path.
-        /// </summary>
-        /// <param name="path">path of the element</param>
-        /// <param name="element">the element</param>
         public void Register(string path, object element)
         {
             this.elements[path] = element;
         }
 
         /// <summary>
-        /// Gets the element registered at a path.
+        /// Gets the element registered at a path; null when none of that type is there.
         /// </summary>
-        /// <typeparam name="T">type of the element</typeparam>
-        /// <param name="path">path of the element</param>
-        /// <returns>the element, null when none of that type is there</returns>
         public T GetElement<T>(string path) where T : class
         {
             object element;
@@ -97,10 +79,6 @@ namespace ArchitectureLayer.Architecture
     /// </summary>
     public class Kernel
     {
-        /// <summary>
-        /// Constructor
-        /// </summary>
-        /// <param name="domainId">id of the domain</param>
         public Kernel(string domainId)
         {
             this.DomainId = domainId;
@@ -131,18 +109,11 @@ namespace ArchitectureLayer.Architecture
             set { this.kernel = value; }
         }
 
-        /// <summary>
-        /// Loads the brick's configuration.
-        /// </summary>
-        /// <param name="configDocument">The config document.</param>
         public void LoadConfiguration(XmlDocument configDocument)
         {
             this.DoLoadConfiguration(configDocument);
         }
 
-        /// <summary>
-        /// Releases the brick.
-        /// </summary>
         public void Release()
         {
             this.Releasing();
@@ -152,9 +123,6 @@ namespace ArchitectureLayer.Architecture
         {
         }
 
-        /// <summary>
-        /// Initializes the brick's members.
-        /// </summary>
         protected void InitializeMembers()
         {
             this.Initializing();

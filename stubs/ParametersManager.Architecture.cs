@@ -27,11 +27,6 @@ namespace ParametersManager.Architecture
     {
         private readonly ParametersManagerBrick parametersManagerBrick;
 
-        /// <summary>
-        /// Constructor
-        /// </summary>
-        /// <param name="myParametersManagerBrick">the brick behind the port</param>
-        /// <param name="myPortOwner">port owner</param>
         public ParametersManagerPort(ParametersManagerBrick myParametersManagerBrick, IArchitectureElement myPortOwner)
         {
             this.parametersManagerBrick = myParametersManagerBrick;
@@ -72,8 +67,6 @@ namespace ParametersManager.Architecture
         /// <summary>
         /// Loads models from files, each with the data buffer of the same index when there is one.
         /// </summary>
-        /// <param name="modelFilePathsList">List of file paths.</param>
-        /// <param name="modelDataBuffersList">List of buffers containing extra data.</param>
         public virtual void LoadModelsFromFiles(IList<string> modelFilePathsList, IList<string> modelDataBuffersList)
         {
             for (int i = 0; i < modelFilePathsList.Count; i++)
@@ -83,11 +76,6 @@ namespace ParametersManager.Architecture
             }
         }
 
-        /// <summary>
-        /// Loads a model from a buffer.
-        /// </summary>
-        /// <param name="modelBuffer">buffer containing the model</param>
-        /// <param name="modelDataBuffer">buffer containing its saved data, or null</param>
         public virtual void LoadModelFromResource(string modelBuffer, string modelDataBuffer)
         {
             this.LoadModel(modelBuffer, modelDataBuffer);
@@ -96,9 +84,6 @@ namespace ParametersManager.Architecture
         /// <summary>
         /// Loads a module's model from its file.
         /// </summary>
-        /// <param name="moduleId">Id of the module concerned by the model.</param>
-        /// <param name="modelBufferFilePath">Path of the file containing the model.</param>
-        /// <param name="modelDataBuffer">buffer containing its saved data, or null</param>
         public virtual void LoadModelFromResource(string moduleId, string modelBufferFilePath, string modelDataBuffer)
         {
             this.LoadModel(File.ReadAllText(modelBufferFilePath), modelDataBuffer);
@@ -117,8 +102,6 @@ namespace ParametersManager.Architecture
         /// <summary>
         /// Gets an attribute by its path, such as MDL#model|CFG#configuration|PRM#parameter|ATB#attribute.
         /// </summary>
-        /// <param name="path">path of the attribute</param>
-        /// <returns>the attribute, null when none</returns>
         public IExtendedAttribute GetAttribute(string path)
         {
             string[] ids = path.Split('|').Select(segment => segment.Substring(segment.IndexOf('#') + 1)).ToArray();

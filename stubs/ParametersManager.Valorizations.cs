@@ -32,11 +32,6 @@ namespace ParametersManager.Valorizations
     {
         private readonly List<Element> children = new List<Element>();
 
-        /// <summary>
-        /// Constructor
-        /// </summary>
-        /// <param name="id">id of the element</param>
-        /// <param name="parent">parent element, null for a model</param>
         public Element(string id, Element parent)
         {
             this.Id = id;
@@ -56,11 +51,6 @@ namespace ParametersManager.Valorizations
             get { return this.children; }
         }
 
-        /// <summary>
-        /// Gets a child by its id.
-        /// </summary>
-        /// <param name="id">id of the child</param>
-        /// <returns>the child, null when none</returns>
         public Element GetChild(string id)
         {
             return this.children.FirstOrDefault(child => child.Id == id);
@@ -88,11 +78,6 @@ namespace ParametersManager.Valorizations.Model
         {
         }
 
-        /// <summary>
-        /// Reads a model from its XML.
-        /// </summary>
-        /// <param name="modelXml">the model XML</param>
-        /// <returns>the model</returns>
         public static Model Read(string modelXml)
         {
             XmlDocument document = new XmlDocument();
@@ -105,7 +90,6 @@ namespace ParametersManager.Valorizations.Model
         /// <summary>
         /// Gets every configuration of the model, nested ones included.
         /// </summary>
-        /// <returns>the configurations</returns>
         public IEnumerable<IConfiguration> GetConfigurations()
         {
             return GetConfigurations(this);
@@ -143,8 +127,6 @@ namespace ParametersManager.Valorizations.Model
                     case "Range":
                         ((ExtendedAttribute)parent).Range.AddAllowedRange(new ValueRange(child.GetAttribute("min"), child.GetAttribute("max")));
                         break;
-                    default:
-                        throw new XmlException("Unknown model element " + child.Name);
                 }
             }
         }
@@ -174,7 +156,6 @@ namespace ParametersManager.Valorizations.Configurations
         /// <summary>
         /// Gets the parameters of this configuration, not those of nested ones.
         /// </summary>
-        /// <returns>the parameters</returns>
         public IEnumerable<IParameter> GetParameters()
         {
             return this.Children.OfType<IParameter>();
@@ -207,11 +188,6 @@ namespace ParametersManager.Valorizations.Parameters
 
         public bool Persisted { get; private set; }
 
-        /// <summary>
-        /// Gets an attribute by its name.
-        /// </summary>
-        /// <param name="name">attribute name</param>
-        /// <returns>the attribute, null when none</returns>
         public IExtendedAttribute GetAttribute(string name)
         {
             return this.GetChild(name) as IExtendedAttribute;
@@ -264,13 +240,6 @@ namespace ParametersManager.Valorizations.Attributes
 
         private object value;
 
-        /// <summary>
-        /// Constructor
-        /// </summary>
-        /// <param name="id">id of the attribute</param>
-        /// <param name="parent">its parameter, configuration or attribute</param>
-        /// <param name="typeName">name of its System type</param>
-        /// <param name="value">its value as a string</param>
         public ExtendedAttribute(string id, Element parent, string typeName, string value)
             : base(id, parent)
         {
@@ -279,9 +248,6 @@ namespace ParametersManager.Valorizations.Attributes
             this.Range = new AttributeRange();
         }
 
-        /// <summary>
-        /// Raised when the value really changes.
-        /// </summary>
         public event IAttributeValueChangedHandler ValueChanged;
 
         public IRange Range { get; private set; }
@@ -299,7 +265,6 @@ namespace ParametersManager.Valorizations.Attributes
         /// <summary>
         /// Gets the value's bytes, little-endian in the width of its type; a string's in UTF-8.
         /// </summary>
-        /// <returns>the bytes</returns>
         public byte[] AsBytes()
         {
             switch (Type.GetTypeCode(this.type))
@@ -316,10 +281,8 @@ namespace ParametersManager.Valorizations.Attributes
         }
 
         /// <summary>
-        /// Changes the value, converted to the attribute's type, and raises ValueChanged when it differs.
+        /// Changes the value, converted to the attribute's type; ValueChanged is raised when it differs.
         /// </summary>
-        /// <param name="sender">who changes it</param>
-        /// <param name="value">the new value</param>
         public void ChangeFrom(object sender, object value)
         {
             object newValue = Convert.ChangeType(value, this.type, CultureInfo.InvariantCulture);

@@ -20,7 +20,7 @@ namespace Ps2OBInterpreter
 
         bool read_value32(ref uint value, ushort address);
 
-        bool write_value32(uint value, ushort address);
+        void write_value32(uint value, ushort address);
 
         ushort format16(int value, bool signed);
 
@@ -76,20 +76,16 @@ namespace Ps2OBInterpreter
         private bool consistencyEnabled = true;
 
         /// <summary>
-        /// Constructor
+        /// Constructor: the stand-in tells the kernel nothing.
         /// </summary>
-        /// <param name="kernel">kernel of the brick that uses the board: the stand-in tells it nothing</param>
         public Ps2OBInterpreter(Kernel kernel)
         {
         }
 
         /// <summary>
         /// Loads the PAM file, one parameter a line: address type signed default min max [value=label ...],
-        /// and sets the registers to their default values.
+        /// and sets the registers to their defaults; false when the library is missing or the file can't be read.
         /// </summary>
-        /// <param name="pamFile">the PAM file</param>
-        /// <param name="pamDll">the PAM library</param>
-        /// <returns>false when the library is missing or the PAM file can't be read</returns>
         public bool InitializePam(string pamFile, string pamDll)
         {
             string[] lines;
@@ -125,9 +121,6 @@ namespace Ps2OBInterpreter
             return true;
         }
 
-        /// <summary>
-        /// Unloads the PAM file.
-        /// </summary>
         public void FinalizePam()
         {
             this.parameters.Clear();
@@ -135,9 +128,8 @@ namespace Ps2OBInterpreter
         }
 
         /// <summary>
-        /// Reads a register, sign-extended for a signed parameter.
+        /// Reads a register, sign-extended for a signed parameter; false when no parameter stands there.
         /// </summary>
-        /// <returns>false when no parameter stands at that address</returns>
         public bool read_value32(ref uint value, ushort address)
         {
             ushort register;
@@ -153,16 +145,9 @@ namespace Ps2OBInterpreter
         /// <summary>
         /// Writes the low 16 bits of a value into a register.
         /// </summary>
-        /// <returns>false when no parameter stands at that address</returns>
-        public bool write_value32(uint value, ushort address)
+        public void write_value32(uint value, ushort address)
         {
-            if (!this.parameters.ContainsKey(address))
-            {
-                return false;
-            }
-
             this.registers[address] = (ushort)value;
-            return true;
         }
 
         /// <summary>
@@ -198,9 +183,6 @@ namespace Ps2OBInterpreter
             return this.parameters[address].MaxValue;
         }
 
-        /// <summary>
-        /// Gets the labels of a list, bitmap or deviceNet parameter by value.
-        /// </summary>
         public Dictionary<int, string> GetParameterPossibleValues(ushort address)
         {
             return this.parameters[address].PossibleValues;
@@ -218,9 +200,8 @@ namespace Ps2OBInterpreter
         }
 
         /// <summary>
-        /// Turns consistency on.
+        /// Turns consistency on; true when a cycle was done: it was off.
         /// </summary>
-        /// <returns>true when a cycle was done: consistency was off</returns>
         public bool EnableConsistency()
         {
             bool done = !this.consistencyEnabled;
@@ -229,9 +210,8 @@ namespace Ps2OBInterpreter
         }
 
         /// <summary>
-        /// Turns consistency off.
+        /// Turns consistency off; true when a cycle was done: it was on.
         /// </summary>
-        /// <returns>true when a cycle was done: consistency was on</returns>
         public bool DisableConsistency()
         {
             bool done = this.consistencyEnabled;
