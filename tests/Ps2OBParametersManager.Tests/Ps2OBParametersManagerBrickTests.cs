@@ -57,11 +57,21 @@ namespace Ps2OBParametersManager.Tests
         public void StartTheBoard_TellsTheKernelWhatIsMissing(string configuration, string error)
         {
             this.Configure(configuration);
-
-            // With no paths, the brick goes on into its pretreatments without an interpreter and throws there.
-            Record.Exception(() => this.brick.LoadModelsFromFiles(new[] { MODEL_FILE }, null));
+            this.Load(0, File.ReadAllText("Ps2OB.saved.xml"));
+            this.brick.Release();
 
             Assert.Equal(new[] { error }, this.kernel.ServicesManager.Notifications);
+            Assert.True(this.brick.Released);
+        }
+
+        [Fact]
+        public void ResetAndConsistency_WithoutBoardFiles_LeaveTheModelAsItIs()
+        {
+            this.Configure("<Config><Ps2PamFile file='Ps2OB.pam'/></Config>");
+            this.brick.LoadModelsFromFiles(new[] { MODEL_FILE }, null);
+            this.Port.ResetToFactorySettings();
+
+            Assert.False(this.Port.DisableConsistency());
             Assert.Equal("0", this.Text(OFFS));
         }
 

@@ -303,8 +303,11 @@ namespace Ps2OBParametersManager
         /// </summary>
         public virtual void ResetToFactorySettings()
         {
-            this.ps2OBInterpreter.ResetToFactorySettings();
-            this.UpdateParameters();
+            if (this.ps2OBInterpreter != null)
+            {
+                this.ps2OBInterpreter.ResetToFactorySettings();
+                this.UpdateParameters();
+            }
         }
 
 
@@ -601,6 +604,7 @@ namespace Ps2OBParametersManager
             }
             else
             {
+                this.gpInitialized = false;
                 if (this.kernel != null)
                 {
                     this.kernel.ServicesManager.NotifyError(ErrorLevel.ERR_ERROR, Resource.InvalidOBFilePath);
@@ -635,7 +639,10 @@ namespace Ps2OBParametersManager
             //mark that the parameters manager is no more loaded
             m_Released = false;
 
-            this.ps2OBInterpreter.FinalizePam();
+            if (this.ps2OBInterpreter != null)
+            {
+                this.ps2OBInterpreter.FinalizePam();
+            }
             this.ps2OBInterpreter = null;
             ps2PamDllPath = null;
             ps2PamFilePath = null;
@@ -663,7 +670,7 @@ namespace Ps2OBParametersManager
         /// <returns>cycle is done or not</returns>
         public bool EnableConsistency()
         {
-            return this.ps2OBInterpreter.EnableConsistency();
+            return this.ps2OBInterpreter != null && this.ps2OBInterpreter.EnableConsistency();
         }
 
         /// <summary>
@@ -673,7 +680,7 @@ namespace Ps2OBParametersManager
         /// <returns>cycle is done or not</returns>
         public bool DisableConsistency()
         {
-            return this.ps2OBInterpreter.DisableConsistency();
+            return this.ps2OBInterpreter != null && this.ps2OBInterpreter.DisableConsistency();
         }
 
         #endregion
