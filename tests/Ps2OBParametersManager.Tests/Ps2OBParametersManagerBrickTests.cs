@@ -61,6 +61,7 @@ namespace Ps2OBParametersManager.Tests
             this.brick.Release();
 
             Assert.Equal(new[] { error }, this.kernel.ServicesManager.Notifications);
+            Assert.Equal("-20", this.Text(OFFS));
             Assert.True(this.brick.Released);
         }
 
