@@ -243,12 +243,12 @@ namespace Ps2OBParametersManager
                 {
                     foreach (IParameter parameter in configuration.GetParameters())
                     {
-                        IExtendedAttribute valueAttribute = parameter.GetAttribute("Value") as IExtendedAttribute;
+                        IExtendedAttribute valueAttribute = parameter.GetAttribute("Value");
                         if (valueAttribute != null)
                         {
                             if (!this.dicoParamMnemoByAttValue.ContainsKey(valueAttribute))
                             {
-                                string mnemo = ((IAttribute)parameter.GetAttribute("Mnemo")).AsString();
+                                string mnemo = parameter.GetAttribute("Mnemo").AsString();
                                 this.dicoParamMnemoByAttValue.Add(valueAttribute, mnemo);
 
                                 if (!this.dicoParamByMnemo.ContainsKey(mnemo))
@@ -279,10 +279,9 @@ namespace Ps2OBParametersManager
                 foreach (KeyValuePair<string, IParameter> parameterItem in this.dicoParamByMnemo)
                 {
                     IParameter parameter = parameterItem.Value;
-                    string mnemo = parameterItem.Key;
-                    IAttribute valueAttribute = parameter.GetAttribute("Value") as IAttribute;
+                    IAttribute valueAttribute = parameter.GetAttribute("Value");
                     uint paramValue = (uint)_GetAttributeValue(valueAttribute);
-                    ushort mbAddress = (ushort)((IAttribute)parameter.GetAttribute("mbAddress")).AsObject();
+                    ushort mbAddress = (ushort)parameter.GetAttribute("mbAddress").AsObject();
                     if (mbAddress != 0)
                     {
                         this.ps2OBInterpreter.write_value32(paramValue, mbAddress);
@@ -419,7 +418,7 @@ namespace Ps2OBParametersManager
         /// <returns></returns>
         protected static ushort _GetParameterAddress(IParameter parameter)
         {
-            return (ushort)((IAttribute)parameter.GetAttribute("mbAddress")).AsObject();
+            return (ushort)parameter.GetAttribute("mbAddress").AsObject();
         }
 
 
