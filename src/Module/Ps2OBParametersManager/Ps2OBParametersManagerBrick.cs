@@ -58,7 +58,7 @@ namespace Ps2OBParametersManager
             }
         }
 
-        private bool gpInitialized = true;
+        private bool pamInitialized = true;
 
         /// <summary>
         /// Flag : true when pretreatments are being operated.
@@ -153,7 +153,7 @@ namespace Ps2OBParametersManager
 
             this.InitializeMembers();
 
-            if (this.gpInitialized == true)
+            if (this.pamInitialized == true)
             {
                 this.Pretreatments(bConfLoading);
             }
@@ -183,7 +183,7 @@ namespace Ps2OBParametersManager
 
             this.InitializeMembers();
 
-            if (this.gpInitialized == true)
+            if (this.pamInitialized == true)
             {
                 this.Pretreatments(bConfLoading);
             }
@@ -213,7 +213,7 @@ namespace Ps2OBParametersManager
 
             this.InitializeMembers();
 
-            if (this.gpInitialized == true)
+            if (this.pamInitialized == true)
             {
                 this.Pretreatments(bConfLoading);
             }
@@ -595,15 +595,15 @@ namespace Ps2OBParametersManager
             if (!String.IsNullOrEmpty(ps2PamDllPath) && !String.IsNullOrEmpty(ps2PamFilePath))
             {
                 this.ps2OBInterpreter = Instantiateps2OBInterpreter();
-                this.gpInitialized = this.ps2OBInterpreter.InitializePam(ps2PamFilePath, ps2PamDllPath);
-                if (!this.gpInitialized && this.kernel != null)
+                this.pamInitialized = this.ps2OBInterpreter.InitializePam(ps2PamFilePath, ps2PamDllPath);
+                if (!this.pamInitialized && this.kernel != null)
                 {
                     this.kernel.ServicesManager.NotifyError(ErrorLevel.ERR_ERROR, Resource.InvalidOptionBoardLibrary);
                 }
             }
             else
             {
-                this.gpInitialized = false;
+                this.pamInitialized = false;
                 if (this.kernel != null)
                 {
                     this.kernel.ServicesManager.NotifyError(ErrorLevel.ERR_ERROR, Resource.InvalidOBFilePath);
