@@ -175,7 +175,7 @@ namespace Ps2OBParametersManager
 
             bool bConfLoading = false;
 
-            if ((modelDataBuffer != null))
+            if (modelDataBuffer != null)
             {
                 bConfLoading = true;
             }
@@ -205,7 +205,7 @@ namespace Ps2OBParametersManager
 
             bool bConfLoading = false;
 
-            if ((modelDataBuffer != null))
+            if (modelDataBuffer != null)
             {
                 bConfLoading = true;
             }
