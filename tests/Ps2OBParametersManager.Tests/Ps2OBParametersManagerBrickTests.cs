@@ -72,6 +72,7 @@ namespace Ps2OBParametersManager.Tests
             this.brick.LoadModelsFromFiles(new[] { MODEL_FILE }, null);
             this.Port.ResetToFactorySettings();
 
+            Assert.False(this.Port.EnableConsistency());
             Assert.False(this.Port.DisableConsistency());
             Assert.Equal("0", this.Text(OFFS));
         }
